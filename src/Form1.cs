@@ -30,6 +30,7 @@ namespace ProgramKeys
         private System.Windows.Forms.Label label15;
         private System.Windows.Forms.Button button1;
         private System.Windows.Forms.Button button2;
+        private System.Windows.Forms.Button bnRead;
 
         [DllImport("KL2DLL32.DLL", CharSet = CharSet.Auto, EntryPoint = "KFUNC")]
         private static extern uint KFUNC(int Command, int Arg1, int Arg2, int Arg3);
@@ -475,6 +476,7 @@ namespace ProgramKeys
             this.label15 = new System.Windows.Forms.Label();
             this.button1 = new System.Windows.Forms.Button();
             this.button2 = new System.Windows.Forms.Button();
+            this.bnRead = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // label1
@@ -627,11 +629,23 @@ namespace ProgramKeys
             this.button2.UseVisualStyleBackColor = true;
             this.button2.Click += new System.EventHandler(this.button2_Click);
             // 
+            // bnRead
+            // 
+            this.bnRead.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.bnRead.Location = new System.Drawing.Point(430, 41);
+            this.bnRead.Name = "bnRead";
+            this.bnRead.Size = new System.Drawing.Size(120, 30);
+            this.bnRead.TabIndex = 60;
+            this.bnRead.Text = "Read Dongle";
+            this.bnRead.UseVisualStyleBackColor = true;
+            this.bnRead.Click += new System.EventHandler(this.bnRead_Click);
+            // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(571, 266);
+            this.Controls.Add(this.bnRead);
             this.Controls.Add(this.button2);
             this.Controls.Add(this.button1);
             this.Controls.Add(this.tbNetwork);

@@ -32,6 +32,37 @@ namespace Tests
         }
 
         [Fact]
+        public void ReadButtonShowsReadErrorDialog()
+        {
+            var form = new Form1(0);
+            string message = null;
+            Color back = Color.Empty;
+            form.Shown += (s, e) =>
+            {
+                form.BeginInvoke((MethodInvoker)delegate
+                {
+                    foreach (Form open in Application.OpenForms)
+                    {
+                        if (open is QuickDialog quick)
+                        {
+                            message = quick.label1.Text;
+                            back = quick.BackColor;
+                            quick.Close();
+                            return;
+                        }
+                    }
+                });
+                ((Button)form.Controls["bnRead"]).PerformClick();
+                form.Close();
+            };
+
+            Application.Run(form);
+
+            Assert.Equal("Read Error!", message);
+            Assert.Equal(Color.Red, back);
+        }
+
+        [Fact]
         public void SilentModeIsRefusedAndClosesOnceShown()
         {
             var form = new Form1(1);
