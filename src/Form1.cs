@@ -289,13 +289,13 @@ namespace ProgramKeys
                 QResult1,
                 QResult2;
 
-            q = HardwareLock.ReadHardwareLock(7, 0, out QResult1, out QResult2, out _);
-            if (q != 1) return -1;
+            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetHardSN, 0, out QResult1, out QResult2, out _);
+            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
             tbID.Text = QResult1.ToString();
             xr = QResult1;
 
-            q = HardwareLock.ReadHardwareLock(8, 0, out QResult1, out QResult2, out _);
-            if (q != 1) return -1;
+            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetExpDate, 0, out QResult1, out QResult2, out _);
+            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
 
             // Expiry word layout: bits 0-4 are the day, bits 5-8 the month and bits 9-15 the years
             // since 1990.
@@ -310,18 +310,18 @@ namespace ProgramKeys
             tbDateDD.Text = dd.ToString();
             tbDateYYYY.Text = yyyy.ToString();
 
-            q = HardwareLock.ReadHardwareLock(9, 0, out QResult1, out QResult2, out _);
-            if (q != 1) return -1;
+            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetNetworkLic, 0, out QResult1, out QResult2, out _);
+            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
             tbNetwork.Text = QResult1.ToString();
 
 
-            // Command 2 takes Application as a variable word index, here words 0 and 1.
-            q = HardwareLock.ReadHardwareLock(2, 0, out QResult1, out QResult2, out _);
-            if (q != 1) return -1;
+            // CheckApplication takes Application as a variable word index, here words 0 and 1.
+            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.CheckApplication, 0, out QResult1, out QResult2, out _);
+            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
             tb0.Text = QResult1.ToString();
 
-            q = HardwareLock.ReadHardwareLock(2, 1, out QResult1, out QResult2, out _);
-            if (q != 1) return -1;
+            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.CheckApplication, 1, out QResult1, out QResult2, out _);
+            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
             tb1.Text = QResult1.ToString();
 
             return 0;
