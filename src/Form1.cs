@@ -285,17 +285,16 @@ namespace ProgramKeys
         /// </summary>
         private int ReadNow()
         {
-            int q,
-                QResult1,
-                QResult2;
+            int response,
+                QResult1;
 
-            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetHardSN, 0, out QResult1, out QResult2, out _);
-            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
+            response = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetHardSN, 0, out QResult1, out _, out _);
+            if (response != (int)HardwareLock.LockResponse.Approved) return -1;
             tbID.Text = QResult1.ToString();
             xr = QResult1;
 
-            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetExpDate, 0, out QResult1, out QResult2, out _);
-            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
+            response = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetExpDate, 0, out QResult1, out _, out _);
+            if (response != (int)HardwareLock.LockResponse.Approved) return -1;
 
             // Expiry word layout: bits 0-4 are the day, bits 5-8 the month and bits 9-15 the years
             // since 1990.
@@ -310,18 +309,18 @@ namespace ProgramKeys
             tbDateDD.Text = dd.ToString();
             tbDateYYYY.Text = yyyy.ToString();
 
-            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetNetworkLic, 0, out QResult1, out QResult2, out _);
-            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
+            response = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.GetNetworkLic, 0, out QResult1, out _, out _);
+            if (response != (int)HardwareLock.LockResponse.Approved) return -1;
             tbNetwork.Text = QResult1.ToString();
 
 
             // CheckApplication takes Application as a variable word index, here words 0 and 1.
-            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.CheckApplication, 0, out QResult1, out QResult2, out _);
-            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
+            response = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.CheckApplication, 0, out QResult1, out _, out _);
+            if (response != (int)HardwareLock.LockResponse.Approved) return -1;
             tb0.Text = QResult1.ToString();
 
-            q = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.CheckApplication, 1, out QResult1, out QResult2, out _);
-            if (q != (int)HardwareLock.LockResponse.Approved) return -1;
+            response = HardwareLock.ReadHardwareLock((int)HardwareLock.LockCommand.CheckApplication, 1, out QResult1, out _, out _);
+            if (response != (int)HardwareLock.LockResponse.Approved) return -1;
             tb1.Text = QResult1.ToString();
 
             return 0;
